@@ -457,7 +457,7 @@ public sealed class Client : IDisposable {
             WriteLog(LogLevel.Info, StringTable.GetString288() + Endpoint() + (session ? StringTable.GetString289() : StringTable.GetString204()));
             Connected?.Invoke(0, session);
             CompleteConnect(0); // resolve a pending ConnectAsync
-            var _ = Task.Run(() => SendLoop(gen));
+            _ = Task.Run(() => SendLoop(gen));
             var registrationDelay = Licence.GetTrialRemaining(out _);
             // The licence is checked again at its expiry; the session is closed then unless the
             // condition holds by that time.

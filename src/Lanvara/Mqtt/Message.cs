@@ -178,7 +178,7 @@ public sealed class Message
         MqttApplicationMessageBuilder builder = new MqttApplicationMessageBuilder()
             .WithTopic(this.Topic)
             .WithPayload(this.Payload)
-            .WithQualityOfServiceLevel(this.QoS)
+            .WithQualityOfServiceLevel((MqttQualityOfServiceLevel)this.QoS)
             .WithRetainFlag(this.Retain);
 
         // On a 3.1.* session nothing after this point is written, so the v5 fields are dropped.
@@ -221,7 +221,7 @@ public sealed class Message
         // packetId is passed. Absent collections from the library become empty arrays, never null.
         Message message = new Message(m.Topic, m.Payload.IsEmpty ? Array.Empty<byte>() : m.Payload.ToArray())
         {
-            QoS = m.QualityOfServiceLevel,
+            QoS = (QoS)m.QualityOfServiceLevel,
             Retain = m.Retain,
             MessageId = m.QualityOfServiceLevel == MqttQualityOfServiceLevel.AtMostOnce ? 0 : packetId,
             IsDuplicate = m.Dup,

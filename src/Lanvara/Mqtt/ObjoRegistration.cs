@@ -30,6 +30,13 @@ public static class ObjoRegistration
             new ObjoEnumValue("IfNotPresent", 1, "IfNotPresent"),
             new ObjoEnumValue("Always", 0, "Always"),
             new ObjoEnumValue("Unspecified", 4, "Unspecified")});
+        registrar.ExportEnum("LicenceStatus", "Lanvara.Mqtt.LicenceStatus", new ObjoEnumValue[] {
+            new ObjoEnumValue("Unregistered", 0, "Unregistered"),
+            new ObjoEnumValue("Trial", 1, "Trial"),
+            new ObjoEnumValue("Permanent", 2, "Permanent"),
+            new ObjoEnumValue("Expired", 3, "Expired"),
+            new ObjoEnumValue("UpdateRequired", 4, "UpdateRequired"),
+            new ObjoEnumValue("Invalid", 5, "Invalid")});
         // Licence is exported as a type, but only shared members are registered, so scripts never
         // construct one.
         registrar.ExportType("Licence", "Lanvara.Mqtt.Licence", null);
@@ -37,7 +44,7 @@ public static class ObjoRegistration
         // them.
         registrar.RegisterSharedMethod("Licence", "Register", "Register(key As String, name As String) As Boolean", (runtimeInvocation) =>
         {
-            runtimeInvocation.SetBooleanResult(Licence.Register(runtimeInvocation.GetString(0), runtimeInvocation.GetString(1)));
+            runtimeInvocation.SetBooleanResult(Licence.Register(runtimeInvocation.GetString(1), runtimeInvocation.GetString(0)));
         });
         // The true flag marks these Licence getters as shared, unlike the Message and Client
         // getters, which pass false and read an instance from argument 0. Status is returned as
@@ -75,7 +82,7 @@ public static class ObjoRegistration
         // Only these two LogLevel members are exported with names. A level outside them can still
         // reach a script through the Log event.
         registrar.ExportEnum("LogLevel", "Lanvara.Mqtt.LogLevel", new ObjoEnumValue[] {
-            new ObjoEnumValue("Debug", 4, "Debug"),
+            new ObjoEnumValue("Debug", 0, "Debug"),
             new ObjoEnumValue("Noise", 5, "Noise")});
         registrar.ExportEnum("LogDestination", "Lanvara.Mqtt.LogDestination", new ObjoEnumValue[] {
             new ObjoEnumValue("Debugger", 1, "Debugger"),
@@ -91,19 +98,19 @@ public static class ObjoRegistration
             new ObjoEnumValue("Connected", 2, "Connected"),
             new ObjoEnumValue("Connecting", 1, "Connecting"),
             new ObjoEnumValue("Disconnected", 0, "Disconnected"),
-            new ObjoEnumValue("Reconnecting", 3, "Reconnecting"),
-            new ObjoEnumValue("Disconnecting", 4, "Disconnecting")});
+            new ObjoEnumValue("Reconnecting", 4, "Reconnecting"),
+            new ObjoEnumValue("Disconnecting", 3, "Disconnecting")});
         registrar.ExportEnum("MessageDelivery", "Lanvara.Mqtt.MessageDelivery", new ObjoEnumValue[] {
             new ObjoEnumValue("Buffered", 1, "Buffered"),
             new ObjoEnumValue("Immediate", 0, "Immediate")});
-        // Several members here look alike by name, but each has its own number, and the setter
-        // maps strictly by number.
+        // Several members here look alike by name; V5 and V50 share a number, and the setter maps
+        // strictly by number.
         registrar.ExportEnum("ProtocolVersion", "Lanvara.Mqtt.ProtocolVersion", new ObjoEnumValue[] {
             new ObjoEnumValue("Automatic", 0, "Automatic"),
-            new ObjoEnumValue("V5", 4, "V5"),
+            new ObjoEnumValue("V5", 5, "V5"),
             new ObjoEnumValue("V31", 1, "V31"),
-            new ObjoEnumValue("V50", 2, "V50"),
-            new ObjoEnumValue("V311", 3, "V311")});
+            new ObjoEnumValue("V50", 5, "V50"),
+            new ObjoEnumValue("V311", 4, "V311")});
         // Message has two constructors that differ only in the type of the second argument: a
         // Buffer payload or a String text. The host picks the overload by signature string, so the
         // two signature strings must stay distinct.
@@ -360,7 +367,7 @@ public static class ObjoRegistration
         registrar.RegisterSharedMethod("Topics", "Matches", "Matches(topicName As String, filter As String) As Boolean", 
             (runtimeInvocation) =>
             {
-                runtimeInvocation.SetBooleanResult(Topics.Matches(runtimeInvocation.GetString(0), runtimeInvocation.GetString(1)));
+                runtimeInvocation.SetBooleanResult(Topics.Matches(runtimeInvocation.GetString(1), runtimeInvocation.GetString(0)));
             });
         registrar.RegisterSharedMethod("Topics", "IsValidName", 
             "IsValidName(topicName As String) As Boolean", 
@@ -621,7 +628,7 @@ public static class ObjoRegistration
                 ((Client)(runtimeInvocation.GetInstance(0))).ClientId = runtimeInvocation.GetString(1);
                 runtimeInvocation.SetNothingResult();
             });
-        // ProtocolVersion travels as its integer value in both directions. For example, setting 3
+        // ProtocolVersion travels as its integer value in both directions. For example, setting 4
         // selects the member exported as V311.
         registrar.RegisterPropertyGetter("Client", "ProtocolVersion", 
             "ProtocolVersion", 
@@ -1056,7 +1063,7 @@ public static class ObjoRegistration
             {
                 runtimeInvocation.SetIntegerResult(((Client)(runtimeInvocation.GetInstance(0))).DroppedMessageCount);
             });
-        // State is returned as its integer. For example, Reconnecting comes back as 3, following
+        // State is returned as its integer. For example, Reconnecting comes back as 4, following
         // the ConnectionState numbers exported above.
         registrar.RegisterPropertyGetter("Client", "State", 
             "State", 
@@ -1118,12 +1125,12 @@ public static class ObjoRegistration
                 return new ObjoEventUnsubscribe(() => client.Connected -= handler);
             });
         registrar.RegisterEvent("Client", "Disconnected", 
-            "Disconnected(statusCode As Integer, reasonMessage As String, wasGraceful As Boolean)", 
+            "Disconnected(statusCode As Integer, reasonMessage As String, willReconnect As Boolean)", 
             ObjoEventCoalescing.None,
             (instance, raise) =>
             {
                 var client = (Client)instance;
-                ObjoNotification<long, string, bool> handler = (statusCode, reasonMessage, wasGraceful) => raise(statusCode, reasonMessage, wasGraceful);
+                ObjoNotification<long, string, bool> handler = (statusCode, reasonMessage, willReconnect) => raise(statusCode, reasonMessage, willReconnect);
                 client.Disconnected += handler;
                 return new ObjoEventUnsubscribe(() => client.Disconnected -= handler);
             });
@@ -1160,7 +1167,7 @@ public static class ObjoRegistration
             (instance, raise) =>
             {
                 var client = (Client)instance;
-                ObjoNotification<long, long> handler = (statusCode, packetId) => raise(statusCode, packetId);
+                ObjoNotification<long, long> handler = (packetId, statusCode) => raise(statusCode, packetId);
                 client.Published += handler;
                 return new ObjoEventUnsubscribe(() => client.Published -= handler);
             });
@@ -1170,7 +1177,7 @@ public static class ObjoRegistration
             (instance, raise) =>
             {
                 var client = (Client)instance;
-                ObjoNotification<long, long> handler = (statusCode, packetId) => raise(statusCode, packetId);
+                ObjoNotification<long, long> handler = (packetId, statusCode) => raise(statusCode, packetId);
                 client.Subscribed += handler;
                 return new ObjoEventUnsubscribe(() => client.Subscribed -= handler);
             });
@@ -1180,7 +1187,7 @@ public static class ObjoRegistration
             (instance, raise) =>
             {
                 var client = (Client)instance;
-                ObjoNotification<long, long> handler = (statusCode, packetId) => raise(statusCode, packetId);
+                ObjoNotification<long, long> handler = (packetId, statusCode) => raise(statusCode, packetId);
                 client.Unsubscribed += handler;
                 return new ObjoEventUnsubscribe(() => client.Unsubscribed -= handler);
             });
