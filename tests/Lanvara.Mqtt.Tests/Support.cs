@@ -157,7 +157,7 @@ sealed class Broker
 
     string File(string name) => Path.Combine(directory, name);
 
-    static int FreePort()
+    public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -509,10 +509,10 @@ public sealed class Client : IDisposable {
             if (!intended) generation++;
         }
         if (intended) { Closed(0, StringTable.GetString249()); return Task.CompletedTask; }
-        // A lost link arrives as NormalDisconnection with an exception attached. It is mapped to
-        // -1 so LastReasonCode reads as connection lost, rather than 0, which would look like a
-        // clean close.
-        long code = e.Reason == MqttClientDisconnectReason.NormalDisconnection && e.Exception is not null ? -1L : (int)e.Reason; // connection lost: ReasonString is null for these
+        // A lost link arrives as NormalDisconnection, with or without an exception attached. It is
+        // mapped to -1 so LastReasonCode reads as connection lost, rather than 0, which would look
+        // like a clean close.
+        long code = e.Reason == MqttClientDisconnectReason.NormalDisconnection ? -1L : (int)e.Reason; // connection lost: ReasonString is null for these
         var reason = e.ReasonString ?? (e.Exception is not null ? CoreMessage(e.Exception) : e.Reason.ToString());
         WriteLog(LogLevel.Notice, StringTable.GetString257() + reason);
         Closed(code, reason, true);
