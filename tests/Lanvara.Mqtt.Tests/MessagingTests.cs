@@ -4,13 +4,6 @@ public class MessagingTests
 {
     static readonly Broker Broker = Broker.Shared;
 
-    static Host Connected(string id)
-    {
-        var host = Host.WithClient(id);
-        Assert.Equal("=> 0", host.Run($"c.ConnectAsync(\"127.0.0.1\", {Broker.Tcp})"));
-        return host;
-    }
-
     [Fact]
     public void MessageConstructorsAndText()
     {
@@ -54,7 +47,7 @@ public class MessagingTests
     [Fact]
     public void PublishBothOverloadsSyncAndAsyncAtEveryQoS()
     {
-        var host = Connected("publish");
+        var host = Host.Connected("publish");
         host.Run("c.SubscribeAsync(\"pub/#\", QoS.ExactlyOnce)");
         var ids = new List<string>
         {
@@ -74,9 +67,9 @@ public class MessagingTests
     [Fact]
     public void RetainedMessageReachesALaterSubscriber()
     {
-        var publisher = Connected("retain-publisher");
+        var publisher = Host.Connected("retain-publisher");
         Assert.Equal("=> 16", publisher.Run("c.PublishAsync(\"retained/topic\", \"kept\", QoS.AtLeastOnce, True)"));
-        var subscriber = Connected("retain-subscriber");
+        var subscriber = Host.Connected("retain-subscriber");
         subscriber.Run("c.SubscribeAsync(\"retained/#\", QoS.AtLeastOnce)");
         subscriber.WaitFor("MessageReceived(");
         Assert.Equal("=> \"kept\"", subscriber.Run("message.Text"));
@@ -87,7 +80,7 @@ public class MessagingTests
     [Fact]
     public void SubscribeNoLocalAndUnsubscribe()
     {
-        var host = Connected("subscribe");
+        var host = Host.Connected("subscribe");
         string id = host.Run("c.Subscribe(\"sub/a\", QoS.AtLeastOnce)")[3..];
         Assert.Equal($"Subscribed(1, {id})", host.WaitFor("Subscribed("));
         Assert.Matches(@"^=> \d+$", host.Run("c.SubscribeWithOptions(\"sub/b\", QoS.AtMostOnce, True, False, RetainHandling.Always)"));

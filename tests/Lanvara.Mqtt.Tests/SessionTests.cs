@@ -15,8 +15,7 @@ public class SessionTests
     {
         foreach (var call in new[] { "c.Disconnect()", "c.DisconnectAsync()" })
         {
-            var host = Host.WithClient("disconnect");
-            Assert.Equal("=> 0", host.Run($"c.ConnectAsync(\"127.0.0.1\", {Broker.Tcp})"));
+            var host = Host.Connected("disconnect");
             host.Run(call);
             Assert.Matches(@"^Disconnected\(0, .*, False\)$", host.WaitFor("Disconnected("));
             Assert.Equal(host.Run("ConnectionState.Disconnected"), host.Run("c.State"));
@@ -82,8 +81,7 @@ public class SessionTests
     [Fact]
     public void DroppedClientHasItsWillPublished()
     {
-        var watcher = Host.WithClient("will-watcher");
-        Assert.Equal("=> 0", watcher.Run($"c.ConnectAsync(\"127.0.0.1\", {Broker.Tcp})"));
+        var watcher = Host.Connected("will-watcher");
         watcher.Run("c.SubscribeAsync(\"will/#\", QoS.AtLeastOnce)");
         var dropped = Host.WithClient("will-owner");
         dropped.Run("c.WillTopic = \"will/owner\"", "c.SetWillText(\"gone\")", "c.WillQoS = QoS.AtLeastOnce");

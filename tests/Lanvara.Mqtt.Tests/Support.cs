@@ -80,6 +80,14 @@ sealed class Host
             host.Run("on c." + name);
         return host;
     }
+
+    /// <summary>A client as <see cref="WithClient"/> gives it, connected to the shared broker's TCP listener.</summary>
+    public static Host Connected(string id)
+    {
+        var host = WithClient(id);
+        Assert.Equal("=> 0", host.Run($"c.ConnectAsync(\"127.0.0.1\", {Broker.Shared.Tcp})"));
+        return host;
+    }
 }
 
 /// <summary>
