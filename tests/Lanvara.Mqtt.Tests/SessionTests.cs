@@ -44,7 +44,8 @@ public class SessionTests
     {
         var broker = new Broker();
         var host = Host.WithClient("reconnect");
-        host.Run("c.ReconnectDelay = 1");
+        // The back-off outlasts 4 x Timeout, and still waits its whole delay.
+        host.Run("c.Timeout = 1", "c.ReconnectDelay = 5");
         Assert.Equal("=> 0", host.Run($"c.ConnectAsync(\"127.0.0.1\", {broker.Tcp})"));
         broker.Stop();
         Assert.Matches(@"^Disconnected\(-?[1-9]\d*, .*, True\)$", host.WaitFor("Disconnected("));
@@ -53,6 +54,7 @@ public class SessionTests
         string id = host.Run("c.Publish(\"reconnect/topic\", \"late\", QoS.AtLeastOnce, False)")[3..];
         broker.Start();
         host.WaitFor("Connected(0, ", 2);
+        Assert.Equal("=> 0", host.Run("c.LastReasonCode"));
         Assert.Matches($@"^Published\(\d+, {id}\)$", host.WaitFor("Published("));
         Assert.DoesNotContain($"Published(-1, {id})", host.Output);
         host.Run("c.DisconnectAsync()");
@@ -62,12 +64,13 @@ public class SessionTests
     [Fact]
     public void ReconnectBackOffGrowsUpToItsCap()
     {
-        var hosts = new[] { ("True", new[] { 1, 2, 2 }), ("False", new[] { 1, 2, 3, 3 }) }.Select(c =>
+        // A ReconnectDelayMax of 0 puts no cap on the doubling.
+        var hosts = new[] { ("True", 2, new[] { 1, 2, 2 }), ("False", 3, new[] { 1, 2, 3, 3 }), ("True", 0, new[] { 1, 2, 4 }) }.Select(c =>
         {
             var host = Host.WithClient("backoff");
-            host.Run("c.ReconnectDelay = 1", "c.ReconnectDelayMax = " + c.Item2.Max(), "c.ReconnectExponentialBackoff = " + c.Item1);
+            host.Run("c.ReconnectDelay = 1", "c.ReconnectDelayMax = " + c.Item2, "c.ReconnectExponentialBackoff = " + c.Item1);
             host.Run($"c.Connect(\"127.0.0.1\", {DeadPort()})");
-            return (host, c.Item2);
+            return (host, c.Item3);
         }).ToArray();
         foreach (var (host, delays) in hosts)
         {

@@ -395,8 +395,7 @@ public sealed class Client : IDisposable {
     /// <summary>One connection attempt, after an optional back-off delay; on failure it reports and schedules the next attempt.</summary>
     async Task ConnectLoop(long gen, int delaySeconds) {
         if (delaySeconds > 0) {
-            try { await Task.Delay(TimeSpan.FromSeconds(delaySeconds), RequestToken()).ConfigureAwait(false); } // back-off before reconnecting
-            catch (OperationCanceledException) { return; }
+            await Task.Delay(TimeSpan.FromSeconds(delaySeconds)).ConfigureAwait(false); // back-off before reconnecting
         }
         CancellationTokenSource cts;
         lock (sync) {
@@ -449,7 +448,7 @@ public sealed class Client : IDisposable {
             }
             // The attempt counter is reset so the next outage's back-off starts again from
             // ReconnectDelay.
-            if (code == 0) { state = ClientState.Connected; reconnectAttempts = 0; }
+            if (code == 0) { state = ClientState.Connected; reconnectAttempts = 0; SetLastReason(0, reason); }
         }
         if (code == 0) {
             // Connected is raised and ConnectAsync resolved before the send loop starts taking
@@ -595,7 +594,7 @@ public sealed class Client : IDisposable {
     /// </summary>
     int ReconnectDelayFor(int attempt) {
         var delay = Math.Max(0, ReconnectDelay);
-        if (ReconnectExponentialBackoff) { for (int i = 2; i <= attempt && delay < ReconnectDelayMax; i++) delay *= 2; } else delay *= attempt;
+        if (ReconnectExponentialBackoff) { for (int i = 2; i <= attempt && (ReconnectDelayMax <= 0 || delay < ReconnectDelayMax); i++) delay *= 2; } else delay *= attempt;
         if (ReconnectDelayMax > 0) delay = Math.Min(delay, ReconnectDelayMax);
         return (int)delay;
     }
@@ -897,7 +896,7 @@ public sealed class Client : IDisposable {
     /// <summary>Description of the connect target: the host and port, or the WebSocket URL</summary>
     string Endpoint() => webSocketUrl ?? brokerHost + StringTable.GetString267() + brokerPort;
 
-    /// <summary>Records the reason code and message of the latest failure or close</summary>
+    /// <summary>Records the reason code and message of the latest connect, failure or close</summary>
     void SetLastReason(long code, string message) {
         LastReasonCode = code;
         LastReasonMessage = message;
