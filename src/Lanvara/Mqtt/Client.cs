@@ -176,17 +176,17 @@ public sealed class Client : IDisposable {
     /// <summary>Removes and returns up to maxCount waiting messages in receive order.</summary>
     public Message[] TakeMessages(long maxCount) {
         // A maxCount of zero or less returns no messages.
-        var @out = new List<Message>();
-        while (@out.Count < maxCount && buffered.TryDequeue(out var msg)) @out.Add(msg);
-        return @out.ToArray();
+        var taken = new List<Message>();
+        while (taken.Count < maxCount && buffered.TryDequeue(out var msg)) taken.Add(msg);
+        return taken.ToArray();
     }
     /// <summary>Empties the message buffer immediately.</summary>
     public void ClearBufferedMessages() => buffered.Clear();
     /// <summary>Discards up to count oldest waiting messages and returns the number dropped.</summary>
     public long DiscardOldestMessages(long count) {
-        long @out = 0;
-        while (@out < count && buffered.TryDequeue(out _)) @out++;
-        return @out;
+        long discarded = 0;
+        while (discarded < count && buffered.TryDequeue(out _)) discarded++;
+        return discarded;
     }
     public ClientState State { get { lock (sync) return state; } }
     public bool IsConnected => State == ClientState.Connected;
@@ -276,7 +276,7 @@ public sealed class Client : IDisposable {
         // The id is taken before the state check, so a rejected publish still consumes one. Ids
         // are shared by publish, subscribe and unsubscribe and start at 1; -1 is reserved for the
         // connect.
-        var unit = new PendingPublish { PacketId = Interlocked.Increment(ref lastRequestId), Packet = msg.ToMqttMessage(ProtocolVersion == ProtocolVersion.V500), PublishQoS = msg.QoS };
+        var unit = new PendingPublish { RequestId = Interlocked.Increment(ref lastRequestId), Packet = msg.ToMqttMessage(ProtocolVersion == ProtocolVersion.V500), PublishQoS = msg.QoS };
         lock (sync) {
             // Publishing is allowed while Connecting or WaitingToReconnect. The message waits in
             // the queue until a session's send loop takes it.
@@ -284,7 +284,7 @@ public sealed class Client : IDisposable {
             queue.AddLast(unit); // queued while waiting for an inflight slot and while waiting to reconnect
         }
         queueSignal.Release();
-        return unit.PacketId;
+        return unit.RequestId;
     }
 
     /// <summary>Publishes a UTF-8 text message and returns immediately with the request id assigned to it.
@@ -476,7 +476,7 @@ public sealed class Client : IDisposable {
         Closed(code, reason, retry);
     }
 
-    Task OnMessageReceived(MqttApplicationMessageReceivedEventArgs msg) {
+    Task OnMessageReceived(MqttApplicationMessageReceivedEventArgs e) {
         if (LicenseValidator.IsTrialExpired()) {
             var gen = generation;
             // While the trial is expired, incoming messages are dropped. An immediate disconnect
@@ -484,7 +484,7 @@ public sealed class Client : IDisposable {
             if (state == ClientState.Connected) Task.Run(() => DisconnectWhenExpired(gen, TimeSpan.Zero, () => !LicenseValidator.GetTrialRemaining().HasValue));
             return Task.CompletedTask;
         }
-        var m = Message.FromMqttMessage(msg.ApplicationMessage, msg.PacketIdentifier);
+        var m = Message.FromMqttMessage(e.ApplicationMessage, e.PacketIdentifier);
         // The handler runs synchronously inside the library's receive callback, so a slow handler
         // holds up that callback.
         if (MessageDelivery == MessageDelivery.Events) { MessageReceived?.Invoke(m); return Task.CompletedTask; }
@@ -564,9 +564,8 @@ public sealed class Client : IDisposable {
     void Closed(long code, string reason) {
         lock (sync) {
             if (code == 0) {
-                var explicitClose = closeReason;
-                if (explicitClose is { } explicitCloseValue) {
-                    (code, reason) = explicitCloseValue;
+                if (closeReason is { } explicitClose) {
+                    (code, reason) = explicitClose;
                     closeReason = null;
                 }
             }
@@ -625,8 +624,8 @@ public sealed class Client : IDisposable {
             builder.WithTlsOptions(o => {
                 o.UseTls(true);
                 if (webSocketUrl is null) o.WithTargetHost(brokerHost!);
-                // Revocation is left out of the platform check here; ClientIsServer runs its own
-                // online revocation check when it is used.
+                // Revocation is left out of the platform check here; ValidateServerCertificate runs its
+                // own online revocation check when it is used.
                 o.WithIgnoreCertificateRevocationErrors(true);
                 if (!ValidateCertificate) o.WithCertificateValidationHandler(_ => true);
                 else if (caCollection is not null || !ValidateHostname) {
@@ -634,7 +633,7 @@ public sealed class Client : IDisposable {
                     // the property.
                     var validateHostname = ValidateHostname;
                     o.WithCertificateValidationHandler(e =>
-                        ClientIsServer(e.Certificate, e.Chain, e.SslPolicyErrors, caCollection, validateHostname));
+                        ValidateServerCertificate(e.Certificate, e.Chain, e.SslPolicyErrors, caCollection, validateHostname));
                 }
                 if (clientCertificate is not null) o.WithClientCertificates(new X509Certificate2Collection(clientCertificate));
             });
@@ -689,7 +688,7 @@ public sealed class Client : IDisposable {
 
     /// <summary>Accepts the server certificate if it builds a trusted chain. With a custom CA the chain is built against
     /// that CA alone, so public-CA certificates are rejected as well as self-signed ones.</summary>
-    static bool ClientIsServer(X509Certificate? certificate, X509Chain? chain, SslPolicyErrors errors, X509Certificate2Collection? ca, bool validateHostname) {
+    static bool ValidateServerCertificate(X509Certificate? certificate, X509Chain? chain, SslPolicyErrors errors, X509Certificate2Collection? ca, bool validateHostname) {
         if (certificate is null || errors.HasFlag(SslPolicyErrors.RemoteCertificateNotAvailable)) return false;
         if (validateHostname && errors.HasFlag(SslPolicyErrors.RemoteCertificateNameMismatch)) return false;
         // A separate X509Certificate2 is built from the raw data so it can be disposed here
@@ -785,7 +784,7 @@ public sealed class Client : IDisposable {
     async Task PublishQueued(PendingPublish entry, long gen) {
         try {
             long reasonCode = (int)(await mqtt.PublishAsync(entry.Packet, RequestToken()).ConfigureAwait(false)).ReasonCode;
-            Published?.Invoke(entry.PacketId, reasonCode); Complete(entry.PacketId, reasonCode);
+            Published?.Invoke(entry.RequestId, reasonCode); Complete(entry.RequestId, reasonCode);
         } catch (Exception ex) {
             bool retry;
             lock (sync) {
@@ -798,11 +797,11 @@ public sealed class Client : IDisposable {
             }
             // The Published event and the result are deferred until the resend on the next
             // session.
-            if (retry) { WriteLog(LogLevel.Debug, StringTable.GetString292() + entry.PacketId + StringTable.GetString293()); queueSignal.Release(); }
+            if (retry) { WriteLog(LogLevel.Debug, StringTable.GetString292() + entry.RequestId + StringTable.GetString293()); queueSignal.Release(); }
             else {
                 SetLastReason(-1, StringTable.GetString294() + CoreMessage(ex));
-                Published?.Invoke(entry.PacketId, -1);
-                Complete(entry.PacketId, -1);
+                Published?.Invoke(entry.RequestId, -1);
+                Complete(entry.RequestId, -1);
             }
         } finally { inflight.Release(); }
     }
@@ -871,7 +870,7 @@ public sealed class Client : IDisposable {
         lock (sync) { unsent = queue.ToList(); queue.Clear(); }
         // Queued publishes that never went out are reported through Published with -1; their
         // awaited results are resolved by the loop below.
-        foreach (var u in unsent) Published?.Invoke(u.PacketId, -1); // failed locally: they will never be sent
+        foreach (var u in unsent) Published?.Invoke(u.RequestId, -1); // failed locally: they will never be sent
         foreach (var reqId in pending.Keys.ToList())
             if (pending.TryRemove(reqId, out var source)) source.TrySetResult(-1);
         // Results parked for this session are discarded, since their ids will not be awaited
@@ -910,7 +909,7 @@ public sealed class Client : IDisposable {
     /// <summary>A message waiting to be published, with the request id reported for it</summary>
     sealed class PendingPublish
     {
-        public long PacketId;
+        public long RequestId;
         public MqttApplicationMessage Packet = null!;
         public QoS PublishQoS;
     }
