@@ -7,7 +7,7 @@ using MQTTnet.Protocol;
 using Objo.Runtime.Abstractions;
 
 /// <summary>
-/// One MQTT message — the single type both sides use (Design.md §7.3). A value:
+/// One MQTT message — the single type both sides use. A value:
 /// set <see cref="Topic"/> and the payload, publish it, and the same type arrives on
 /// subscriptions.
 /// </summary>
@@ -108,9 +108,7 @@ public sealed class Message
 
     /// <summary>
     /// The packet id QoS 1/2 traffic carries; <c>0</c> when unused (QoS 0, an outgoing
-    /// message, or any message replayed from an earlier session). When nonzero it names
-    /// an outstanding <see cref="Lanvara.Mqtt.Client.Connection.Pending"/> delivery — the
-    /// handle <see cref="Lanvara.Mqtt.Client.Connection.Settle"/> takes.
+    /// message, or any message replayed from an earlier session).
     /// </summary>
     public long MessageId { get; private set; }
 
@@ -122,7 +120,7 @@ public sealed class Message
     /// <summary>Describes <see cref="Payload"/> for the receiver, e.g. <c>"application/json"</c>; empty when unset.</summary>
     public string ContentType { get; set; }
 
-    /// <summary>The topic a response should be published to — request/response correlation (Design.md §7.6).</summary>
+    /// <summary>The topic a response should be published to — request/response correlation.</summary>
     public string ResponseTopic { get; set; }
 
     /// <summary>Opaque bytes for correlating a response with its request, typically a generated id.</summary>
@@ -228,7 +226,7 @@ public sealed class Message
             ContentType = m.ContentType,
             ResponseTopic = m.ResponseTopic,
             CorrelationData = m.CorrelationData ?? Array.Empty<byte>(),
-            MessageExpiryInterval = (long)m.MessageExpiryInterval,
+            MessageExpiryInterval = m.MessageExpiryInterval,
             PayloadIsUtf8 = m.PayloadFormatIndicator == MqttPayloadFormatIndicator.CharacterData,
             SubscriptionIdentifiers = m.SubscriptionIdentifiers?.Select(id => (long)id).ToArray() ?? Array.Empty<long>()
         };

@@ -6,7 +6,7 @@ using Objo.Runtime.Abstractions;
 /// <summary>
 /// MQTT topic names and filters (MQTT-4.7): the validation the broker and client both rely
 /// on, matching MQTT-4.7.1.2 exactly so the broker is not the first place a bad filter is
-/// noticed. §7.4.
+/// noticed.
 /// </summary>
 [ObjoExport]
 public sealed class Topics
