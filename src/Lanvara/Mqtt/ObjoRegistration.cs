@@ -143,8 +143,8 @@ public static class ObjoRegistration
         registrar.RegisterMethod("Message", "UserProperty", "UserProperty(name As String) As String", 
             (runtimeInvocation) =>
             {
-                Message __self = (Message)(runtimeInvocation.GetInstance(0));
-                runtimeInvocation.SetStringResult(__self.UserProperty(runtimeInvocation.GetString(1)));
+                Message message = (Message)(runtimeInvocation.GetInstance(0));
+                runtimeInvocation.SetStringResult(message.UserProperty(runtimeInvocation.GetString(1)));
             });
         registrar.RegisterPropertyGetter("Message", "Topic", 
             "Topic", 
@@ -412,8 +412,8 @@ public static class ObjoRegistration
             "TakeMessages(count As Integer) As Message()", 
             (runtimeInvocation) =>
             {
-                Client __self = (Client)(runtimeInvocation.GetInstance(0));
-                runtimeInvocation.SetInstanceArrayResult(__self.TakeMessages(runtimeInvocation.GetInteger(1)));
+                Client client = (Client)(runtimeInvocation.GetInstance(0));
+                runtimeInvocation.SetInstanceArrayResult(client.TakeMessages(runtimeInvocation.GetInteger(1)));
             });
         registrar.RegisterMethod("Client", "ClearBufferedMessages",
             "ClearBufferedMessages", 
@@ -428,8 +428,8 @@ public static class ObjoRegistration
             "DiscardOldestMessages(count As Integer) As Integer", 
             (runtimeInvocation) =>
             {
-                Client __self = (Client)(runtimeInvocation.GetInstance(0));
-                runtimeInvocation.SetIntegerResult(__self.DiscardOldestMessages(runtimeInvocation.GetInteger(1)));
+                Client client = (Client)(runtimeInvocation.GetInstance(0));
+                runtimeInvocation.SetIntegerResult(client.DiscardOldestMessages(runtimeInvocation.GetInteger(1)));
             });
         // The port is passed as the host integer without an (int) cast in this file.
         registrar.RegisterMethod("Client", "Connect", 
@@ -457,12 +457,12 @@ public static class ObjoRegistration
                 // Arguments are copied into locals before BeginAsync. The work delegate then
                 // captures only plain values and does not read the invocation while the operation
                 // runs. Later async registrations follow the same rule.
-                var __self = (Client)(runtimeInvocation.GetInstance(0));
+                var client = (Client)(runtimeInvocation.GetInstance(0));
                 var host = runtimeInvocation.GetString(1);
                 var port = runtimeInvocation.GetInteger(2);
                 // The runner parameter is not used. The completion callback is what delivers the
                 // integer result to the script.
-                runtimeInvocation.BeginAsync(runner => __self.ConnectAsync(host, port), result =>
+                runtimeInvocation.BeginAsync(runner => client.ConnectAsync(host, port), result =>
                 {
                     runtimeInvocation.SetIntegerResult(result);
                 });
@@ -473,9 +473,9 @@ public static class ObjoRegistration
             ObjoAsyncConcurrency.Write,
             (runtimeInvocation) =>
             {
-                var __self = (Client)(runtimeInvocation.GetInstance(0));
+                var client = (Client)(runtimeInvocation.GetInstance(0));
                 var uri = runtimeInvocation.GetString(1);
-                runtimeInvocation.BeginAsync(runner => __self.ConnectWebSocketAsync(uri), result =>
+                runtimeInvocation.BeginAsync(runner => client.ConnectWebSocketAsync(uri), result =>
                 {
                     runtimeInvocation.SetIntegerResult(result);
                 });
@@ -494,8 +494,8 @@ public static class ObjoRegistration
             ObjoAsyncConcurrency.Write,
             (runtimeInvocation) =>
             {
-                var __self = (Client)(runtimeInvocation.GetInstance(0));
-                runtimeInvocation.BeginAsync(runner => __self.DisconnectAsync(), () =>
+                var client = (Client)(runtimeInvocation.GetInstance(0));
+                runtimeInvocation.BeginAsync(runner => client.DisconnectAsync(), () =>
                 {
                     runtimeInvocation.SetNothingResult();
                 });
@@ -506,8 +506,8 @@ public static class ObjoRegistration
             "Publish(message As Message) As Integer", 
             (runtimeInvocation) =>
             {
-                Client __self = (Client)(runtimeInvocation.GetInstance(0));
-                runtimeInvocation.SetIntegerResult(__self.Publish((Message)runtimeInvocation.GetInstance(1)));
+                Client client = (Client)(runtimeInvocation.GetInstance(0));
+                runtimeInvocation.SetIntegerResult(client.Publish((Message)runtimeInvocation.GetInstance(1)));
             });
         // In this overload the payload is a String, and the qos integer goes through the (int) and
         // enum cast.
@@ -515,8 +515,8 @@ public static class ObjoRegistration
             "Publish(topic As String, payload As String, qos As QoS, retain As Boolean) As Integer", 
             (runtimeInvocation) =>
             {
-                Client __self = (Client)(runtimeInvocation.GetInstance(0));
-                runtimeInvocation.SetIntegerResult(__self.Publish(runtimeInvocation.GetString(1), runtimeInvocation.GetString(2), (QoS)((int)runtimeInvocation.GetInteger(3)), runtimeInvocation.GetBoolean(4)));
+                Client client = (Client)(runtimeInvocation.GetInstance(0));
+                runtimeInvocation.SetIntegerResult(client.Publish(runtimeInvocation.GetString(1), runtimeInvocation.GetString(2), (QoS)((int)runtimeInvocation.GetInteger(3)), runtimeInvocation.GetBoolean(4)));
             });
         // Both async publish overloads appear to scripts as PublishAsync. Their registration names
         // differ so each can be told apart, which the synchronous pair does not need.
@@ -525,9 +525,9 @@ public static class ObjoRegistration
             ObjoAsyncConcurrency.Write,
             (runtimeInvocation) =>
             {
-                var __self = (Client)(runtimeInvocation.GetInstance(0));
+                var client = (Client)(runtimeInvocation.GetInstance(0));
                 var message = (Message)runtimeInvocation.GetInstance(1);
-                runtimeInvocation.BeginAsync(runner => __self.PublishAsync(message), result =>
+                runtimeInvocation.BeginAsync(runner => client.PublishAsync(message), result =>
                 {
                     runtimeInvocation.SetIntegerResult(result);
                 });
@@ -539,12 +539,12 @@ public static class ObjoRegistration
             ObjoAsyncConcurrency.Write,
             (runtimeInvocation) =>
             {
-                var __self = (Client)(runtimeInvocation.GetInstance(0));
+                var client = (Client)(runtimeInvocation.GetInstance(0));
                 var topic = runtimeInvocation.GetString(1);
                 var payload = runtimeInvocation.GetString(2);
                 var qos = (QoS)((int)runtimeInvocation.GetInteger(3));
                 var retain = runtimeInvocation.GetBoolean(4);
-                runtimeInvocation.BeginAsync(runner => __self.PublishTextAsync(topic, payload, qos, retain), result =>
+                runtimeInvocation.BeginAsync(runner => client.PublishTextAsync(topic, payload, qos, retain), result =>
                 {
                     runtimeInvocation.SetIntegerResult(result);
                 });
@@ -555,8 +555,8 @@ public static class ObjoRegistration
             "Subscribe(filter As String, maxQoS As QoS) As Integer", 
             (runtimeInvocation) =>
             {
-                Client __self = (Client)(runtimeInvocation.GetInstance(0));
-                runtimeInvocation.SetIntegerResult(__self.Subscribe(runtimeInvocation.GetString(1), (QoS)((int)runtimeInvocation.GetInteger(2))));
+                Client client = (Client)(runtimeInvocation.GetInstance(0));
+                runtimeInvocation.SetIntegerResult(client.Subscribe(runtimeInvocation.GetString(1), (QoS)((int)runtimeInvocation.GetInteger(2))));
             });
         // Five script arguments follow the instance. RetainHandling is cast through (int) the same
         // way as QoS, so its exported numbers must match the C# enum.
@@ -564,8 +564,8 @@ public static class ObjoRegistration
             "SubscribeWithOptions(filter As String, maxQoS As QoS, noLocal As Boolean, retainAsPublished As Boolean, retainHandling As RetainHandling) As Integer", 
             (runtimeInvocation) =>
             {
-                Client __self = (Client)(runtimeInvocation.GetInstance(0));
-                runtimeInvocation.SetIntegerResult(__self.SubscribeWithOptions(runtimeInvocation.GetString(1), (QoS)((int)runtimeInvocation.GetInteger(2)), runtimeInvocation.GetBoolean(3), runtimeInvocation.GetBoolean(4), (RetainHandling)((int)runtimeInvocation.GetInteger(5))));
+                Client client = (Client)(runtimeInvocation.GetInstance(0));
+                runtimeInvocation.SetIntegerResult(client.SubscribeWithOptions(runtimeInvocation.GetString(1), (QoS)((int)runtimeInvocation.GetInteger(2)), runtimeInvocation.GetBoolean(3), runtimeInvocation.GetBoolean(4), (RetainHandling)((int)runtimeInvocation.GetInteger(5))));
             });
         // The async form takes only filter and maxQoS. The extra options are available only
         // through the synchronous SubscribeWithOptions.
@@ -574,10 +574,10 @@ public static class ObjoRegistration
             ObjoAsyncConcurrency.Write,
             (runtimeInvocation) =>
             {
-                var __self = (Client)(runtimeInvocation.GetInstance(0));
+                var client = (Client)(runtimeInvocation.GetInstance(0));
                 var filter = runtimeInvocation.GetString(1);
                 var maxQoS = (QoS)((int)runtimeInvocation.GetInteger(2));
-                runtimeInvocation.BeginAsync(runner => __self.SubscribeAsync(filter, maxQoS), result =>
+                runtimeInvocation.BeginAsync(runner => client.SubscribeAsync(filter, maxQoS), result =>
                 {
                     runtimeInvocation.SetIntegerResult(result);
                 });
@@ -588,17 +588,17 @@ public static class ObjoRegistration
             "Unsubscribe(filter As String) As Integer", 
             (runtimeInvocation) =>
             {
-                Client __self = (Client)(runtimeInvocation.GetInstance(0));
-                runtimeInvocation.SetIntegerResult(__self.Unsubscribe(runtimeInvocation.GetString(1)));
+                Client client = (Client)(runtimeInvocation.GetInstance(0));
+                runtimeInvocation.SetIntegerResult(client.Unsubscribe(runtimeInvocation.GetString(1)));
             });
         registrar.RegisterAsyncMethod("Client", "UnsubscribeAsync", 
             "UnsubscribeAsync(filter As String) As Integer", 
             ObjoAsyncConcurrency.Write,
             (runtimeInvocation) =>
             {
-                var __self = (Client)(runtimeInvocation.GetInstance(0));
+                var client = (Client)(runtimeInvocation.GetInstance(0));
                 var filter = runtimeInvocation.GetString(1);
-                runtimeInvocation.BeginAsync(runner => __self.UnsubscribeAsync(filter), result =>
+                runtimeInvocation.BeginAsync(runner => client.UnsubscribeAsync(filter), result =>
                 {
                     runtimeInvocation.SetIntegerResult(result);
                 });
